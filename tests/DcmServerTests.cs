@@ -66,13 +66,16 @@ public class DcmServerTests
         }
     }
 
-    [Fact]
-    public void CFindAnswersOnePendingPerEntityThenSuccess()
+    [Theory]
+    [InlineData("20261210-20261213", "20261210", "20261213")]
+    [InlineData("-20261213", "00010101", "20261213")]
+    [InlineData("20261210-", "20261210", "99991231")]
+    public void CFindAnswersOnePendingPerEntityThenSuccess(string range, string expectedStart, string expectedEnd)
     {
-        string askedName = null;
+        string asked = null;
         ExtendDicom.GetWorkList = (name, start, end) =>
         {
-            askedName = name;
+            asked = string.Format("{0} {1:yyyyMMdd} {2:yyyyMMdd}", name, start, end);
             return new List<WorkListEntity>
             {
                 new WorkListEntity { Id = "A1", PName = "DOE^JOHN", PBirthday = new DateTime(1970, 1, 2), PTreatmentDate = new DateTime(2026, 12, 11) },
@@ -80,8 +83,8 @@ public class DcmServerTests
             };
         };
         var service = new MWLService();
-        service.ReceiveCFindRequest(1, 1, DcmPriority.Medium, Query("DOE*", ""));
-        Assert.Equal("DOE*", askedName);
+        service.ReceiveCFindRequest(1, 1, DcmPriority.Medium, Query("DOE*", range));
+        Assert.Equal("DOE* " + expectedStart + " " + expectedEnd, asked);
         Assert.Equal(3, service.Responses.Count);
         var answer = service.Responses[1];
         Assert.Equal(DcmStatus.Pending, answer.Status);

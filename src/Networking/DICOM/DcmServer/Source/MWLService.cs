@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 
 namespace Dicom.Network.Server
@@ -65,11 +66,11 @@ namespace Dicom.Network.Server
                     string[] ss = range.Split(new char[] { '-' });
                     if (ss.Length >= 1)
                     {
-                        if (!DateTime.TryParse(ss[0], out startDate)) startDate = DateTime.MinValue;
+                        if (!DateTime.TryParseExact(ss[0], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out startDate)) startDate = DateTime.MinValue;
                     }
                     if (ss.Length >= 2)
                     {
-                        if (!DateTime.TryParse(ss[1], out endDate)) endDate = DateTime.MaxValue;
+                        if (!DateTime.TryParseExact(ss[1], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out endDate)) endDate = DateTime.MaxValue;
                     }
                 }
                 if (ExtendDicom.GetWorkList != null)
