@@ -225,7 +225,7 @@ namespace Dicom.Network
     public class DcmServiceBase
     {
         public string LogID;
-        public List<(string Command, DcmStatus Status, DcmDataset Dataset)> Responses = new List<(string Command, DcmStatus Status, DcmDataset Dataset)>();
+        public List<(string Command, DcmStatus Status, DcmDataset Dataset)> Responses = new();
 
         public void ReceiveAssociateRequest(DcmAssociate association)
         {
