@@ -177,7 +177,8 @@ namespace Dicom.Network
     {
         Success,
         Pending,
-        Cancel
+        Cancel,
+        MissingAttribute
     }
 
     public class DcmAssociate

@@ -70,6 +70,7 @@ public class DcmServerTests
     [InlineData("20261210-20261213", "20261210", "20261213")]
     [InlineData("-20261213", "00010101", "20261213")]
     [InlineData("20261210-", "20261210", "99991231")]
+    [InlineData("20261210", "20261210", "20261210")]
     public void CFindAnswersOnePendingPerEntityThenSuccess(string range, string expectedStart, string expectedEnd)
     {
         string asked = null;
@@ -124,12 +125,14 @@ public class DcmServerTests
     }
 
     [Fact]
-    public void MppsAnswersNothingWithoutItsKeys()
+    public void NCreateAndNSetWithoutTheirKeysAnswerMissingAttribute()
     {
-        var service = new MPPSService();
-        var instance = new DicomUID("2.25.1");
-        service.ReceiveNCreateRequest(1, 1, DicomUID.ModalityPerformedProcedureStepSOPClass, instance, Dataset(DicomTags.PerformedProcedureStepID));
-        service.ReceiveNSetRequest(1, 2, DicomUID.ModalityPerformedProcedureStepSOPClass, instance, Dataset(DicomTags.AccessionNumber));
-        Assert.Empty(service.Responses);
+        foreach (var service in new DcmServiceBase[] { new MPPSService(), new MWLService() })
+        {
+            var instance = new DicomUID("2.25.1");
+            service.ReceiveNCreateRequest(1, 1, DicomUID.ModalityPerformedProcedureStepSOPClass, instance, Dataset(DicomTags.PerformedProcedureStepID));
+            service.ReceiveNSetRequest(1, 2, DicomUID.ModalityPerformedProcedureStepSOPClass, instance, Dataset(DicomTags.AccessionNumber));
+            Assert.Equal(new[] { ("N-CREATE-RSP", DcmStatus.MissingAttribute, (DcmDataset)null), ("N-SET-RSP", DcmStatus.MissingAttribute, (DcmDataset)null) }, service.Responses);
+        }
     }
 }

@@ -54,6 +54,8 @@ namespace Dicom.Network.Server
                 } else {
                     SendNSetResponse(presentationID, messageID, requestedClass, requestedInstance, null, DcmStatus.Cancel);
                 }                
+            } else {
+                SendNSetResponse(presentationID, messageID, requestedClass, requestedInstance, null, DcmStatus.MissingAttribute);
             }
         }
 
@@ -67,6 +69,10 @@ namespace Dicom.Network.Server
                 } else {
                     SendNCreateResponse(presentationID, messageID, affectedClass, affectedInstance, null, DcmStatus.Cancel);
                 }
+            }
+            else
+            {
+                SendNCreateResponse(presentationID, messageID, affectedClass, affectedInstance, null, DcmStatus.MissingAttribute);
             }
         }
     }

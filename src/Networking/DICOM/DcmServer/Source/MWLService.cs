@@ -67,6 +67,7 @@ namespace Dicom.Network.Server
                     if (ss.Length >= 1)
                     {
                         if (!DateTime.TryParseExact(ss[0], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out startDate)) startDate = DateTime.MinValue;
+                        else if (ss.Length == 1) endDate = startDate;
                     }
                     if (ss.Length >= 2)
                     {
@@ -130,6 +131,8 @@ namespace Dicom.Network.Server
                 } else {
                     SendNSetResponse(presentationID, messageID, requestedClass, requestedInstance, null, DcmStatus.Cancel);
                 }                
+            } else {
+                SendNSetResponse(presentationID, messageID, requestedClass, requestedInstance, null, DcmStatus.MissingAttribute);
             }
         }
 
@@ -143,6 +146,10 @@ namespace Dicom.Network.Server
                 } else {
                     SendNCreateResponse(presentationID, messageID, affectedClass, affectedInstance, null, DcmStatus.Cancel);
                 }
+            }
+            else
+            {
+                SendNCreateResponse(presentationID, messageID, affectedClass, affectedInstance, null, DcmStatus.MissingAttribute);
             }
         }
     }
