@@ -27,7 +27,7 @@ namespace Dicom.Network.Server
             }
             profile.Apply(association);
             this.SendAssociateAccept(association);
-            Console.WriteLine(ResourceStrings.WEQXNMudDb(181578));
+            Console.WriteLine(ResourceStrings.GetString(181578));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -35,7 +35,7 @@ namespace Dicom.Network.Server
         {
             DcmStatus status = DcmStatus.Success;
             this.SendCEchoResponse(presentationID, messageID, status);
-            Console.WriteLine(ResourceStrings.WEQXNMudDb(181604));
+            Console.WriteLine(ResourceStrings.GetString(181604));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -31,7 +31,7 @@ namespace Dicom.Network.Server
             }
             profile.Apply(association);
             this.SendAssociateAccept(association);
-            Console.WriteLine(ResourceStrings.WEQXNMudDb(181638));
+            Console.WriteLine(ResourceStrings.GetString(181638));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -39,7 +39,7 @@ namespace Dicom.Network.Server
         {
             DcmStatus status = DcmStatus.Success;
             this.SendCEchoResponse(presentationID, messageID, status);
-            Console.WriteLine(ResourceStrings.WEQXNMudDb(181662));
+            Console.WriteLine(ResourceStrings.GetString(181662));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -76,20 +76,20 @@ namespace Dicom.Network.Server
                 }
                 if (ExtendDicom.GetWorkList != null)
                     items = ExtendDicom.GetWorkList(patientName, startDate, endDate);
-                Console.WriteLine(ResourceStrings.WEQXNMudDb(181694), patientName, range);
+                Console.WriteLine(ResourceStrings.GetString(181694), patientName, range);
             }
             string aeTitle = "";
             for (int index = 0, count = 0; count < items.Count; count++)
             {
                 var result = new DcmDataset(dataset.InternalTransferSyntax);
-                result.AddElementWithValue(DicomTags.SpecificCharacterSet, ResourceStrings.WEQXNMudDb(780));
+                result.AddElementWithValue(DicomTags.SpecificCharacterSet, ResourceStrings.GetString(780));
                 result.AddElementWithValue(DicomTags.PatientsName, items[count].PName + aeTitle);
                 result.AddElementWithValue(DicomTags.PatientID, items[count].Id);
-                result.AddElementWithValue(DicomTags.PatientsBirthDate, string.Format(ResourceStrings.WEQXNMudDb(181756), items[count].PBirthday));
+                result.AddElementWithValue(DicomTags.PatientsBirthDate, string.Format(ResourceStrings.GetString(181756), items[count].PBirthday));
                 result.AddElementWithValue(DicomTags.AccessionNumber, items[count].Id);
                 result.AddElementWithValue(DicomTags.StudyDescription, "");
-                result.AddElementWithValue(DicomTags.PatientsSex, ResourceStrings.WEQXNMudDb(181784));
-                result.AddElementWithValue(DicomTags.Modality, ResourceStrings.WEQXNMudDb(177454));
+                result.AddElementWithValue(DicomTags.PatientsSex, ResourceStrings.GetString(181784));
+                result.AddElementWithValue(DicomTags.Modality, ResourceStrings.GetString(177454));
                 result.AddElementWithValue(DicomTags.RequestedProcedureID, index.ToString());
                 SortedList<DicomTag, DcmItem> aeList = new SortedList<DicomTag, DcmItem>();
                 IList<DicomTag> tags = new List<DicomTag>();
@@ -97,21 +97,21 @@ namespace Dicom.Network.Server
                 tags.Add(DicomTags.ScheduledProcedureStepStartTime);
                 DcmItemSequence scheduledprocedurestepsequence = new DcmItemSequence(DicomTags.ScheduledProcedureStepSequence);
                 DcmItemSequenceItem sequenceItem = new DcmItemSequenceItem();
-                sequenceItem.Dataset.AddElementWithValue(DicomTags.ScheduledProcedureStepStartDate, string.Format(ResourceStrings.WEQXNMudDb(181756), items[count].PTreatmentDate));
+                sequenceItem.Dataset.AddElementWithValue(DicomTags.ScheduledProcedureStepStartDate, string.Format(ResourceStrings.GetString(181756), items[count].PTreatmentDate));
                 sequenceItem.Dataset.AddElementWithValue(DicomTags.ScheduledProcedureStepID, (index++).ToString());
-                sequenceItem.Dataset.AddElementWithValue(DicomTags.Modality, ResourceStrings.WEQXNMudDb(177454));
+                sequenceItem.Dataset.AddElementWithValue(DicomTags.Modality, ResourceStrings.GetString(177454));
                 sequenceItem.Dataset.AddElementWithValue(DicomTags.ScheduledStationAETitle, aeTitle);
                 scheduledprocedurestepsequence.AddSequenceItem(sequenceItem);
                 result.AddItem(scheduledprocedurestepsequence);
                 SendCFindResponse(presentationID, messageID, result, DcmStatus.Pending);
             }
             SendCFindResponse(presentationID, messageID, null, DcmStatus.Success);
-            Console.WriteLine(ResourceStrings.WEQXNMudDb(181790));
+            Console.WriteLine(ResourceStrings.GetString(181790));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private SqlDataReader exucReader(string aeTitle) {
-            string selCommand = string.Format(ResourceStrings.WEQXNMudDb(181832), (aeTitle ?? string.Empty).Replace("'", "''"));
+            string selCommand = string.Format(ResourceStrings.GetString(181832), (aeTitle ?? string.Empty).Replace("'", "''"));
             return SqlHelper.ExecuteReader(SqlHelper.GetConnSting(), CommandType.Text, selCommand);
         }
 

@@ -27,7 +27,7 @@ namespace Dicom.Network.Server
             { 181832, "SELECT * FROM WorkList WHERE AETitle = '{0}'" }
         };
 
-        public static string WEQXNMudDb(int id)
+        public static string GetString(int id)
         {
             return strings[id];
         }
