@@ -55,7 +55,6 @@ namespace Dicom.Data
         public static DicomTag PatientsSex = new DicomTag(0x00100040);
         public static DicomTag ScheduledStationAETitle = new DicomTag(0x00400001);
         public static DicomTag ScheduledProcedureStepStartDate = new DicomTag(0x00400002);
-        public static DicomTag ScheduledProcedureStepStartTime = new DicomTag(0x00400003);
         public static DicomTag ScheduledProcedureStepID = new DicomTag(0x00400009);
         public static DicomTag ScheduledProcedureStepSequence = new DicomTag(0x00400100);
         public static DicomTag PerformedProcedureStepID = new DicomTag(0x00400253);

@@ -33,8 +33,7 @@ namespace Dicom.Network.Server
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnReceiveCEchoRequest(byte presentationID, ushort messageID, DcmPriority priority)
         {
-            DcmStatus status = DcmStatus.Success;
-            this.SendCEchoResponse(presentationID, messageID, status);
+            this.SendCEchoResponse(presentationID, messageID, DcmStatus.Success);
             Console.WriteLine(ResourceStrings.GetString(181604));
         }
 

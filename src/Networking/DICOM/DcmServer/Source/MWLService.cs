@@ -37,8 +37,7 @@ namespace Dicom.Network.Server
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnReceiveCEchoRequest(byte presentationID, ushort messageID, DcmPriority priority)
         {
-            DcmStatus status = DcmStatus.Success;
-            this.SendCEchoResponse(presentationID, messageID, status);
+            this.SendCEchoResponse(presentationID, messageID, DcmStatus.Success);
             Console.WriteLine(ResourceStrings.GetString(181662));
         }
 
@@ -46,7 +45,6 @@ namespace Dicom.Network.Server
         protected override void OnReceiveCFindRequest(byte presentationID, ushort messageID, DcmPriority priority, DcmDataset dataset)
         {
             List<WorkListEntity> items = new List<WorkListEntity>();
-            DcmStatus status = DcmStatus.Success;
             string patientName = "";
             if (dataset.Elements.Count > 0 && dataset.Contains(DicomTags.PatientsName))
             {
@@ -91,10 +89,6 @@ namespace Dicom.Network.Server
                 result.AddElementWithValue(DicomTags.PatientsSex, ResourceStrings.GetString(181784));
                 result.AddElementWithValue(DicomTags.Modality, ResourceStrings.GetString(177454));
                 result.AddElementWithValue(DicomTags.RequestedProcedureID, index.ToString());
-                SortedList<DicomTag, DcmItem> aeList = new SortedList<DicomTag, DcmItem>();
-                IList<DicomTag> tags = new List<DicomTag>();
-                tags.Add(DicomTags.ScheduledProcedureStepStartDate);
-                tags.Add(DicomTags.ScheduledProcedureStepStartTime);
                 DcmItemSequence scheduledprocedurestepsequence = new DcmItemSequence(DicomTags.ScheduledProcedureStepSequence);
                 DcmItemSequenceItem sequenceItem = new DcmItemSequenceItem();
                 sequenceItem.Dataset.AddElementWithValue(DicomTags.ScheduledProcedureStepStartDate, string.Format(ResourceStrings.GetString(181756), items[count].PTreatmentDate));
